@@ -9,6 +9,80 @@ using UnityEngine;
 
 namespace SorceryRedux
 {
+    // The start: binds every spell's settings, puts in the patches, and casts a spell when its
+    // hotkey is pressed.
+    [BepInPlugin("SorceryRedux", "Sorcery Redux", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        internal static Plugin Instance;
+        internal static BepInEx.Logging.ManualLogSource Log;
+
+        private void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+            Spells.Register(Config);
+            new Harmony("SorceryRedux").PatchAll(Assembly.GetExecutingAssembly());
+            Log.LogInfo("Loaded " + Spells.All.Count + " spells.");
+        }
+
+        private void Update()
+        {
+            Player player = Player.m_localPlayer;
+            // Keys typed into chat are words, not hotkeys.
+            if (player == null || (Chat.instance != null && Chat.instance.HasFocus()))
+            {
+                return;
+            }
+            foreach (Spell spell in Spells.All)
+            {
+                if (spell.Hotkey.Value.IsDown())
+                {
+                    Spells.Cast(player, spell, sayWords: true);
+                }
+            }
+        }
+    }
+
+    // The spells' effects join the game's list each time its ObjectDB awakes.
+    [HarmonyPatch(typeof(ObjectDB), "Awake")]
+    internal static class ObjectDBAwakePatch
+    {
+        private static void Postfix(ObjectDB __instance)
+        {
+            StatusSpell.RegisterEffects(__instance);
+        }
+    }
+
+    // Spells already in reach when the local player spawns are announced then.
+    [HarmonyPatch(typeof(Player), "OnSpawned")]
+    internal static class PlayerSpawnPatch
+    {
+        private static void Postfix(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer)
+            {
+                SpellBook.CheckNewSpells(__instance, playEffect: true);
+            }
+        }
+    }
+
+    // A chat line of a spell's words casts it. The line itself is said, so the words are not said
+    // again.
+    [HarmonyPatch(typeof(Chat), "SendText")]
+    internal static class ChatWordsPatch
+    {
+        private static void Postfix(string text)
+        {
+            Player player = Player.m_localPlayer;
+            Spell spell = player != null ? Spells.Find(text) : null;
+            if (spell != null)
+            {
+                Spells.Cast(player, spell, sayWords: false);
+            }
+        }
+    }
+
     // Spellbook: the local player learns a spell once its skill requirement is met. This is
     // announced with a message listing the new spells and their words. The character menu's
     // texts list gets a Spellbook page and a page for each known spell.
