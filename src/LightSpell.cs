@@ -57,12 +57,12 @@ namespace SorceryRedux
             return null;
         }
 
-        private float Range()
+        /// <summary>The range of this spell's light, whose own found light is <paramref name="source"/>.</summary>
+        private float Range(Light source)
         {
             if (RangeMultiplier != null)
-                return All[0].Range() * RangeMultiplier.Value;
-            Light light = FindLight();
-            return light != null ? light.range : FallbackRange;
+                return All[0].Range(All[0].FindLight()) * RangeMultiplier.Value;
+            return source != null ? source.range : FallbackRange;
         }
 
         /// <summary>Holds the light, which follows the caster until the effect ends or is removed.</summary>
@@ -78,7 +78,7 @@ namespace SorceryRedux
                 Light light = _holder.AddComponent<Light>();
                 Light source = Owner.FindLight();
                 light.color = source != null ? source.color : Owner.FallbackColor;
-                light.range = Owner.Range();
+                light.range = Owner.Range(source);
                 Follow();
             }
 

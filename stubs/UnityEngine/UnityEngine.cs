@@ -256,7 +256,7 @@ namespace UnityEngine
 
         internal void Wake()
         {
-            if (!m_awake && gameObject.activeInHierarchy)
+            if (!m_awake)
             {
                 m_awake = true;
                 Call("Awake");
