@@ -40,7 +40,12 @@ public class World
         Light torch = Prefab("piece_groundtorch_wood").AddComponent<Light>();
         torch.color = new Color(1f, 0.55f, 0.25f);
         torch.range = 12f;
-        ZNetScene.instance = new ZNetScene { m_prefabs = { torch.gameObject } };
+        // Yagluth's meteor, whose explosion is a networked object.
+        Projectile meteor = Prefab("projectile_meteor").AddComponent<Projectile>();
+        meteor.gameObject.AddComponent<MeteorSmash>();
+        meteor.m_spawnOnHit = Prefab("explosion_meteor");
+        meteor.m_spawnOnHit.AddComponent<ZNetView>();
+        ZNetScene.instance = new ZNetScene { m_prefabs = { torch.gameObject, meteor.gameObject } };
         ZoneSystem.instance = new ZoneSystem();
         Chat.instance = new Chat();
 
@@ -148,7 +153,7 @@ public class World
         foreach (Light light in Object.FindObjectsOfType<Light>())
             Console.WriteLine($"light {light.color}, range {light.range:0.###}, {light.transform.position.y - Player.transform.position.y:0.##} m above the player");
         foreach (Transform effect in Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name.EndsWith("(Clone)")))
-            Console.WriteLine("visual effect " + effect.gameObject.name);
+            Console.WriteLine("visual effect " + effect.gameObject.name + (effect.GetComponent<ZNetView>() is ZNetView view && ZNetScene.instance.m_instances.Contains(view) ? ", networked" : ""));
         foreach (Character creature in Creatures)
         {
             SE_Burning burn = creature.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning) as SE_Burning;

@@ -354,6 +354,7 @@ namespace SorceryRedux
                 body.isKinematic = true;
             // The clone is detached while still inactive, so destroying the holder later does not
             // take the clone with it.
+            clone.SetActive(false);
             clone.transform.SetParent(null, true);
             // The flag stops the clone's ZNetView from registering a networked object, so the
             // explosion stays local; the finally block resets it even if activation throws.

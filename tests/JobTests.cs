@@ -183,6 +183,9 @@ public class JobTests
         Assert.Equal(1000f, far.GetHealth());
         Assert.Equal(100f, Player.GetHealth());
         Assert.Equal(2.33f, Training, 3);
+        // The meteor's explosions are shown locally, never registered with the network.
+        Assert.Equal(12, Object.FindObjectsOfType<ZNetView>().Length);
+        Assert.Empty(ZNetScene.instance.m_instances);
     }
 
     [Fact]

@@ -245,6 +245,7 @@ namespace UnityEngine
             parent?.m_children.Remove(this);
             parent = p;
             p?.m_children.Add(this);
+            gameObject.Wake();
         }
     }
 

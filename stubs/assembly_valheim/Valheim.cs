@@ -369,6 +369,7 @@ public class ZNetScene
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
+    public readonly List<ZNetView> m_instances = new List<ZNetView>();
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
     public List<string> GetPrefabNames() => m_prefabs.Select(p => p.name).ToList();
@@ -377,6 +378,13 @@ public class ZNetScene
 public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
+
+    // Unless the flag is set, a waking view registers its object with the network.
+    private void Awake()
+    {
+        if (!m_forceDisableInit)
+            ZNetScene.instance.m_instances.Add(this);
+    }
 }
 
 public class Projectile : MonoBehaviour
