@@ -153,7 +153,7 @@ public class World
         foreach (Light light in Object.FindObjectsOfType<Light>())
             Console.WriteLine($"light {light.color}, range {light.range:0.###}, {light.transform.position.y - Player.transform.position.y:0.##} m above the player");
         foreach (Transform effect in Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name.EndsWith("(Clone)")))
-            Console.WriteLine("visual effect " + effect.gameObject.name + (effect.GetComponent<ZNetView>() is ZNetView view && ZNetScene.instance.m_instances.Contains(view) ? ", networked" : ""));
+            Console.WriteLine("visual effect " + effect.gameObject.name + (ZNetScene.instance.m_instances.Contains(effect.GetComponent<ZNetView>()) ? ", networked" : ""));
         foreach (Character creature in Creatures)
         {
             SE_Burning burn = creature.GetSEMan().GetStatusEffect(SEMan.s_statusEffectBurning) as SE_Burning;
