@@ -138,7 +138,7 @@ namespace SorceryRedux
             // Two impacts share each spoke, so 12 impacts give 6 spokes 60 degrees apart and an
             // odd count leaves the last spoke with one impact.
             int spokes = Mathf.CeilToInt(count / 2f);
-            float base_ = UnityEngine.Random.Range(0f, 360f);
+            float baseAngle = UnityEngine.Random.Range(0f, 360f);
             int[] bands = new int[spokes];
             for (int i = 0; i < spokes; i++)
                 bands[i] = i % 3;
@@ -153,7 +153,7 @@ namespace SorceryRedux
                 int spoke = i / 2;
                 // The two impacts on a spoke sit 5 degrees either side of it, so they never land
                 // on the same line.
-                float angle = base_ + spoke * (360f / spokes) + (i % 2 == 0 ? -5f : 5f);
+                float angle = baseAngle + spoke * (360f / spokes) + (i % 2 == 0 ? -5f : 5f);
                 // Bands put impacts at 28%, 60% or 92% of the scatter radius; with 14 m that is
                 // about 3.9, 8.4 or 12.9 m, plus up to half a metre either way.
                 float distance = scatter * (0.28f + bands[spoke] * 0.32f) + UnityEngine.Random.Range(-0.5f, 0.5f);
