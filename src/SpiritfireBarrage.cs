@@ -64,7 +64,7 @@ namespace SorceryRedux
 
         internal static void Register(ConfigFile config)
         {
-            SpiritfireBarrage spell = new SpiritfireBarrage(config);
+            SpiritfireBarrage barrage = new SpiritfireBarrage(config);
             Spell entry = new Spell
             {
                 Name = "Spiritfire Barrage",
@@ -82,7 +82,7 @@ namespace SorceryRedux
             entry.SkillGain = config.Bind(entry.Name, "Skill gain", 2.33f,
                 new ConfigDescription("Skill training amount, given once per cast if an impact hits something.",
                     new AcceptableValueRange<float>(0f, 20f)));
-            entry.Effect = spell.Cast;
+            entry.Effect = barrage.Cast;
             Spells.All.Add(entry);
         }
 
